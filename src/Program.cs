@@ -55,7 +55,9 @@ namespace SYMETRO.Updater.Worker {
             try {
                 File.Move(_executableFileTempPath, executableFilePath);
             } catch (IOException) {
+                return;
             } catch (UnauthorizedAccessException) {
+                return;
             }
 
             // Распаковываем архив в папку где располагается Updater.Worker

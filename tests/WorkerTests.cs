@@ -31,15 +31,18 @@ public class WorkerTests {
         Assert.True(process.WaitForExit(60000));
     }
 
-    [Fact]
-    public void UpdateReplacesExeUnpacksArchiveAndStartsNewExe() {
+    private string MakeZip() {
         string zip = Path.Combine(_root, "update.zip");
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create)) {
             using (var writer = new StreamWriter(archive.CreateEntry("data.txt").Open())) writer.Write("new");
             using (var writer = new StreamWriter(archive.CreateEntry("sub/deep.txt").Open())) writer.Write("deep");
         }
+        return zip;
+    }
 
-        Run(zip, NewExe, "App.exe");
+    [Fact]
+    public void UpdateReplacesExeUnpacksArchiveAndStartsNewExe() {
+        Run(MakeZip(), NewExe, "App.exe");
 
         Assert.False(File.Exists(NewExe));
         Assert.StartsWith("#!/bin/sh", File.ReadAllText(Path.Combine(Worker, "App.exe")));
@@ -48,6 +51,18 @@ public class WorkerTests {
         string marker = Path.Combine(Worker, "marker");
         for (int i = 0; i < 100 && !File.Exists(marker); i++) Thread.Sleep(100);
         Assert.True(File.Exists(marker));
+    }
+
+    [Fact]
+    public void StopsWithoutUnpackingWhenNewExeCannotBeMoved() {
+        // Папка с именем exe не даёт переместить на её место новый файл, как занятый старый exe.
+        Directory.CreateDirectory(Path.Combine(Worker, "Locked.exe"));
+
+        Run(MakeZip(), NewExe, "Locked.exe");
+
+        Assert.True(File.Exists(NewExe));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(Worker, "data.txt")));
+        Assert.False(Directory.Exists(Path.Combine(Worker, "sub")));
     }
 
     [Fact]
