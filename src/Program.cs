@@ -80,7 +80,7 @@ namespace SYMETRO.Updater.Worker {
         /// <param name="targetDirectory"></param>
         private static void UnzipPack(string unpackFile, string targetDirectory) {
             var unZip = new Zip();
-            unZip.Upzip(unpackFile, targetDirectory, true);
+            unZip.Unzip(unpackFile, targetDirectory, true);
         }
     }
 }

@@ -8,7 +8,7 @@ namespace SYMETRO.Updater.Worker {
         ///     Папка, куда нужно распаковать архив - targetDirectory
         ///     Перезаписывать ли существующие файлы - overwrite
         /// </summary>
-        public void Upzip(string zipFile, string targetDirectory, bool overwrite) {
+        public void Unzip(string zipFile, string targetDirectory, bool overwrite) {
             using (var zip = ZipFile.Read(zipFile)) {
                 foreach (ZipEntry entry in zip)
                     if (overwrite) {
